@@ -28,3 +28,6 @@ public enum ValueRank
     Scalar = -1,
     OneDimension = 1
 }
+
+/// <summary>Datový typ a rank proměnné OPC UA.</summary>
+public readonly record struct UaType(UaBuiltInType BuiltInType, ValueRank ValueRank);
