@@ -58,7 +58,7 @@ internal static class Program
             Name = "Avalonia-UI",
         };
         // Apartment state must be set before Start; it cannot be changed afterwards.
-        avaloniaThread.SetApartmentState(ApartmentState.STA);
+        avaloniaThread.TrySetApartmentState(ApartmentState.STA);
         avaloniaThread.Start();
         // Blocks until the window closes so exitCode is final when returned.
         avaloniaThread.Join();

@@ -19,7 +19,7 @@ internal sealed class StaThreadPump : IAsyncDisposable
     public StaThreadPump(string name)
     {
         _thread = new Thread(Run) { IsBackground = true, Name = name };
-        _thread.SetApartmentState(ApartmentState.STA);
+        _thread.TrySetApartmentState(ApartmentState.STA);
         _thread.Start();
     }
 

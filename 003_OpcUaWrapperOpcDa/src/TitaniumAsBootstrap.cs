@@ -27,7 +27,7 @@ public static class TitaniumAsBootstrap
         })
         { IsBackground = true, Name = "OpcDa-Bootstrap-MTA" };
         // Initialize runs in MTA regardless of the calling thread's apartment.
-        t.SetApartmentState(ApartmentState.MTA);
+        t.TrySetApartmentState(ApartmentState.MTA);
         t.Start();
         t.Join();
 

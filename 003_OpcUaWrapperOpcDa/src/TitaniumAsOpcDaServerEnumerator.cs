@@ -32,7 +32,7 @@ public sealed class TitaniumAsOpcDaServerEnumerator : IOpcDaServerEnumerator
             catch (Exception ex) { tcs.TrySetException(ex); }
         })
         { IsBackground = true, Name = "OpcDa-Enum-STA" };
-        t.SetApartmentState(ApartmentState.STA);
+        t.TrySetApartmentState(ApartmentState.STA);
         t.Start();
         return tcs.Task;
     }
