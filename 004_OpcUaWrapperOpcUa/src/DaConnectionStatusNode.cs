@@ -41,7 +41,7 @@ public sealed class DaConnectionStatusNode : IHostedService
                 DisplayName = "DaConnectionState",
                 DataType = DataTypeIds.String,
                 ValueRank = ValueRanks.Scalar,
-                Value = DaConnectionState.Idle.ToString(),
+                Value = DaConnectionState.Disconnected.ToString(),
                 StatusCode = StatusCodes.Good
             };
 
