@@ -71,9 +71,9 @@ public class CoreTests
         Assert.True(root.Children[1].IsChecked);
         Assert.True(root.IsChecked);
 
-        root.IsChecked = false;
+        root.IsChecked = null;
         Assert.All(root.EnumerateLeafDescendants(), l => Assert.False(l.IsChecked));
-        Assert.False(random.IsChecked);
+        Assert.Equal(new bool?[] { false, false, false }, new[] { root.IsChecked, random.IsChecked, root.Children[1].IsChecked });
     }
 
     [Fact]

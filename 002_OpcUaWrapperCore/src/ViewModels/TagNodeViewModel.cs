@@ -30,6 +30,8 @@ public partial class TagNodeViewModel : ObservableObject
     partial void OnIsCheckedChanged(bool? value)
     {
         if (_syncing) return;
+        // A branch is only mixed through its children: the check box's third click clears it.
+        if (value is null && Children.Count > 0) { IsChecked = false; return; }
         if (value is bool b) SetBelow(b);
         _parent?.SyncFromChildren();
     }
