@@ -120,7 +120,7 @@ public class StandardServer : IServerInternal
         var rest = space < 0 ? "" : line[(space + 1)..];
         if (command is not ("read" or "write")) return "unknown request; use browse, read <NodeId> or write <NodeId> <text>";
         // NodeIds may hold spaces, so a request names the longest known NodeId that its text starts with.
-        var (nm, variable) = variables.Where(x => rest == x.v.NodeId.ToString() || rest.StartsWith(x.v.NodeId + " "))
+        var (nm, variable) = variables.Where(x => rest == x.v.NodeId.ToString() || rest.StartsWith(x.v.NodeId + " ", StringComparison.Ordinal))
             .OrderByDescending(x => x.v.NodeId.ToString().Length).FirstOrDefault();
         if (variable is null) return nameof(StatusCodes.BadNodeIdUnknown);
         if (command == "read")
