@@ -19,11 +19,16 @@ public sealed class DaReconnectSupervisor : BackgroundService
     private readonly ISelectionStore _store;
     private readonly OpcDaOptions _opts;
     private readonly ILogger<DaReconnectSupervisor> _log;
+    private TaskCompletionSource _dropped = new();
 
     public DaReconnectSupervisor(IOpcDaClient client, ISelectionStore store,
         IOptions<OpcDaOptions> opts, ILogger<DaReconnectSupervisor> log)
     {
         _client = client; _store = store; _opts = opts.Value; _log = log;
+        _client.ConnectionStateChanged += (_, s) =>
+        {
+            if (s == OpcUaWrapper.Core.Domain.DaConnectionState.Disconnected) _dropped.TrySetResult();
+        };
     }
 
     protected override async Task ExecuteAsync(CancellationToken ct)
@@ -35,6 +40,7 @@ public sealed class DaReconnectSupervisor : BackgroundService
         {
             try
             {
+                _dropped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
                 await _client.ConnectAsync(ct);
                 var tree = await _client.BrowseAsync(ct);
                 var sel = await _store.LoadAsync(ct);
@@ -51,8 +57,10 @@ public sealed class DaReconnectSupervisor : BackgroundService
                 // Reset only after a full subscribe so a server that connects but fails browse or
                 // subscribe keeps backing off.
                 delay = _opts.Reconnect.InitialDelayMs; // reset after success
-                // Parks the loop while the subscription runs; only cancellation leaves this wait.
-                await Task.Delay(Timeout.Infinite, ct);
+                // Parks the loop while the subscription runs; cancellation leaves this wait, and a
+                // dropped connection leaves it as a fault.
+                await _dropped.Task.WaitAsync(ct);
+                throw new InvalidOperationException("DA server dropped the connection.");
             }
             catch (OperationCanceledException) { break; }
             catch (Exception ex)

@@ -44,7 +44,11 @@ public sealed class TitaniumAsOpcDaClient : IOpcDaClient, IAsyncDisposable
         if (_server is { IsConnected: true }) return;
         ConnectionStateChanged?.Invoke(this, DaConnectionState.Connecting);
         var url = UrlBuilder.Build(_options.ServerProgId, null);
+        // A server that is no longer connected is released, and its group with it, before the new one.
+        _server?.Dispose();
+        _group = null;
         _server = new OpcDaServer(url);
+        _server.Shutdown += (_, _) => ConnectionStateChanged?.Invoke(this, DaConnectionState.Disconnected);
         _server.Connect();
         _log.LogInformation("Connected to DA server {ProgId}", _options.ServerProgId);
         ConnectionStateChanged?.Invoke(this, DaConnectionState.Connected);
@@ -168,7 +172,7 @@ public sealed class TitaniumAsOpcDaClient : IOpcDaClient, IAsyncDisposable
         {
             await _pump.InvokeAsync(() =>
             {
-                if (_group is not null && _server is not null) _server.RemoveGroup(_group);
+                if (_group is not null && _server is { IsConnected: true }) _server.RemoveGroup(_group);
                 _server?.Disconnect();
                 _server?.Dispose();
             });

@@ -1,5 +1,6 @@
 // Stand-in for TitaniumAS.Opc.Client (not served here): a DA server connection, groups, items and
 // writes, over the simulated server of Simulation.cs.
+using System.Runtime.InteropServices;
 using TitaniumAS.Opc.Client.Common;
 
 namespace TitaniumAS.Opc.Client.Da;
@@ -14,7 +15,22 @@ public sealed class OpcDaServer : IDisposable
     internal SimulatedDaServer? Simulation { get; private set; }
     public bool IsConnected => Simulation is not null;
 
-    public void Connect() => Simulation ??= SimulatedDaServer.Find(_progId);
+    /// <summary>Raised when the server shuts down; the connection and its groups are gone by then.</summary>
+    public event EventHandler<OpcShutdownEventArgs>? Shutdown;
+
+    public void Connect()
+    {
+        Simulation ??= SimulatedDaServer.Find(_progId);
+        SimulatedDaServer.ShuttingDown -= OnShuttingDown;
+        SimulatedDaServer.ShuttingDown += OnShuttingDown;
+    }
+
+    private void OnShuttingDown(string progId)
+    {
+        if (progId != _progId) return;
+        Disconnect();
+        Shutdown?.Invoke(this, new OpcShutdownEventArgs());
+    }
 
     public OpcDaGroup AddGroup(string name, OpcDaGroupState state)
     {
@@ -23,20 +39,24 @@ public sealed class OpcDaServer : IDisposable
         return group;
     }
 
+    /// <summary>Fails as COM does (E_INVALIDARG) for a group that this server doesn't hold.</summary>
     public void RemoveGroup(OpcDaGroup group)
     {
         group.IsActive = false;
-        _groups.Remove(group);
+        if (!_groups.Remove(group)) throw new COMException("Unknown group.", unchecked((int)0x80070057));
     }
 
     public void Disconnect()
     {
+        SimulatedDaServer.ShuttingDown -= OnShuttingDown;
         foreach (var g in _groups.ToArray()) RemoveGroup(g);
         Simulation = null;
     }
 
     public void Dispose() => Disconnect();
 }
+
+public sealed class OpcShutdownEventArgs : EventArgs { }
 
 public sealed class OpcDaGroupState { }
 

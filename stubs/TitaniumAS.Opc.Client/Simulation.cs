@@ -49,6 +49,10 @@ internal sealed class SimulatedDaServer
         LoadAll().FirstOrDefault(s => s.ProgId == progId)
         ?? throw new COMException($"Class not registered: '{progId}'", unchecked((int)0x80040154));
 
+    /// <summary>Shuts the named server down, as when its process ends: each connection to it drops.</summary>
+    internal static void ShutDown(string progId) => ShuttingDown?.Invoke(progId);
+    internal static event Action<string>? ShuttingDown;
+
     private static object ToValue(JsonElement e) => e.ValueKind switch
     {
         JsonValueKind.Number => e.TryGetInt32(out var i) ? (object)i : e.GetDouble(),

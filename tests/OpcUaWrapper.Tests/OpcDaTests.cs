@@ -100,4 +100,36 @@ public class OpcDaTests
         await supervisor.StopAsync(default);
         File.Delete(path);
     }
+
+    [Fact]
+    public async Task Supervisor_ReconnectsAndSubscribesAgainWhenTheServerShutsDown()
+    {
+        var path = Path.GetTempFileName();
+        await new FileSelectionStore(path).SaveAsync(new TagSelection(1, "Sample.Plc.1", new[] { "Line1.Counter" }), default);
+        await using var client = Client("Sample.Plc.1");
+        var connects = 0;
+        var subscribed = new TaskCompletionSource<IReadOnlyList<TagValue>>();
+        var resubscribed = new TaskCompletionSource<IReadOnlyList<TagValue>>();
+        client.ConnectionStateChanged += (_, s) => { if (s == DaConnectionState.Connected) connects++; };
+        client.DataChanged += (_, v) => (connects == 1 ? subscribed : resubscribed).TrySetResult(v);
+        using var supervisor = new DaReconnectSupervisor(client, new FileSelectionStore(path),
+            Options.Create(new OpcDaOptions { UpdateRateMs = 50, Reconnect = { InitialDelayMs = 50 } }), NullLogger<DaReconnectSupervisor>.Instance);
+
+        await supervisor.StartAsync(default);
+        await Within(subscribed.Task);
+        TitaniumAS.Opc.Client.SimulatedDaServer.ShutDown("Sample.Plc.1");
+        Assert.Equal(new TagId("Line1.Counter"), Assert.Single(await Within(resubscribed.Task)).Id);
+        await supervisor.StopAsync(default);
+        File.Delete(path);
+    }
+
+    [Fact]
+    public async Task Client_DisposesAfterTheServerShutsDown()
+    {
+        var client = Client("Sample.Plc.1");
+        await client.ConnectAsync(default);
+        await client.SubscribeAsync(new[] { new TagId("Line1.Counter") }, 50, default);
+        TitaniumAS.Opc.Client.SimulatedDaServer.ShutDown("Sample.Plc.1");
+        await client.DisposeAsync();
+    }
 }
