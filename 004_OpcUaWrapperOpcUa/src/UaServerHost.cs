@@ -98,7 +98,7 @@ public sealed class UaServerHost : IHostedService
             ServerConfiguration = new ServerConfiguration
             {
                 BaseAddresses = { _opts.EndpointUrl },
-                SecurityPolicies = { new ServerSecurityPolicy { SecurityMode = MessageSecurityMode.None, SecurityPolicyUri = "http://opcfoundation.org/UA/SecurityPolicy#None" } },
+                SecurityPolicies = { new ServerSecurityPolicy { SecurityMode = MessageSecurityMode.SignAndEncrypt, SecurityPolicyUri = "http://opcfoundation.org/UA/SecurityPolicy#Basic256Sha256" } },
                 UserTokenPolicies = { new UserTokenPolicy(UserTokenType.Anonymous) },
                 MinRequestThreadCount = 5,
                 MaxRequestThreadCount = 100,

@@ -3,7 +3,7 @@
 namespace Opc.Ua;
 
 public enum ApplicationType { Server }
-public enum MessageSecurityMode { None }
+public enum MessageSecurityMode { SignAndEncrypt }
 public enum UserTokenType { Anonymous }
 
 public sealed class ApplicationConfiguration
