@@ -144,7 +144,7 @@ public sealed class TitaniumAsOpcDaClient : IOpcDaClient, IAsyncDisposable
             // Only writes whose tag is in the group are sent; results come back in this same
             // order.
             var group = existing.Select(x => items[x.w.Id.ItemId]).ToArray();
-            var values = existing.Select(x => (object?)x.w.Value).ToArray();
+            var values = existing.Select(x => x.w.Value).ToArray();
             var results = _group.Write(group, values);
 
             // Output keeps one entry per request in request order, defaulting to "NotInGroup".

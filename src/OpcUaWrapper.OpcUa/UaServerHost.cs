@@ -18,7 +18,6 @@ public sealed class UaServerHost : IHostedService
     private readonly ISelectionStore _selectionStore;
     private readonly ILogger<UaServerHost> _log;
     private MirrorServer _server;
-    private int _restartAttempts;
 
     public UaServerHost(IOptions<OpcUaOptions> opts, IOpcDaClient daClient, ISelectionStore selectionStore, ILogger<UaServerHost> log, ILoggerFactory loggerFactory)
     {
@@ -45,7 +44,6 @@ public sealed class UaServerHost : IHostedService
 
         _server = new MirrorServer(tree, selection, _daClient, _loggerFactory);
         await app.Start(_server);
-        _ = _restartAttempts;
         _log.LogInformation("UA server listening at {Endpoint}", _opts.EndpointUrl);
     }
 
@@ -60,7 +58,7 @@ public sealed class UaServerHost : IHostedService
 
     private ApplicationConfiguration BuildConfig()
     {
-        var appConfig = new ApplicationConfiguration
+        return new ApplicationConfiguration
         {
             ApplicationName = _opts.ApplicationName,
             ApplicationUri = "urn:" + System.Environment.MachineName + ":" + _opts.ApplicationName,
@@ -106,6 +104,5 @@ public sealed class UaServerHost : IHostedService
             },
             TraceConfiguration = new TraceConfiguration()
         };
-        return appConfig;
     }
 }
